@@ -267,11 +267,11 @@ namespace MosaicPhotoGraph
 
                 if (asp == true)
                 {
-                    textBlock.Text += "アスペクト比 :  4:3\n";
+                    textBlock.Text += "アスペクト比 :  3:4\n";
                 }
                 else
                 {
-                    textBlock.Text += "アスペクト比 :  3:4\n";
+                    textBlock.Text += "アスペクト比 :  4:3\n";
                 }
 
                 textBlock.Text += "画像サイズ : " + size_txt.Text + "\n";
