@@ -26,12 +26,13 @@ namespace MosaicPhotoGraph
         }
 
         /// <summary>
-        /// Runs on a pool thread. It waits for mosaic.process to turn true, reports mosaic.progress
-        /// every 50 ms while it stays true, and then reports fileCount so the bar ends full.
+        /// Runs on a pool thread. It waits for mosaic.process to turn true, or for convert to cancel
+        /// once CreateDataSet has ended, reports mosaic.progress every 50 ms while process stays
+        /// true, and then reports fileCount so the bar ends full.
         /// </summary>
         private void calcProgress(IProgress<int> prog)
         {
-            while (!mosaic.process) System.Threading.Thread.Sleep(500);
+            while (!mosaic.process && !cancel.IsCancellationRequested) System.Threading.Thread.Sleep(500);
 
             while (mosaic.process)
             {
@@ -92,6 +93,7 @@ namespace MosaicPhotoGraph
             {
                 cancel = new CancellationTokenSource();
                 await Task.Run(() => { mosaic.CreateDataSet(sourcePath, dstPath); });
+                cancel.Cancel();
 
                 string[] files = Directory.GetDirectories("./DataSet");
 
@@ -113,8 +115,11 @@ namespace MosaicPhotoGraph
             }
             catch (Exception)
             {
+                cancel.Cancel();
                 App.window.textBlock.Text += "\n" + mosaic.message;
                 App.window.IsEnabled = true;
+                button.IsEnabled = true;
+                button_Copy1.IsEnabled = true;
             }
         }
         

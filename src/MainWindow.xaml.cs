@@ -392,9 +392,9 @@ namespace MosaicPhotoGraph
                 return;
             }
 
-            // TryParse writes x even when it fails. Non-numbers, 0 and values over 1000000 empty
+            // TryParse writes x even when it fails. Non-numbers, values under 1 and over 1000000 empty
             // the box and reset x to 0, and convertPhoto then refuses the empty box.
-            if (!int.TryParse(Chouhuku.Text, out x) || x > 1000000 || x == 0)
+            if (!int.TryParse(Chouhuku.Text, out x) || x > 1000000 || x < 1)
             {
                 textBlock.Text += "数値が大きすぎるか、数値以外が入力されています。\n";
                 Chouhuku.Text = "";
