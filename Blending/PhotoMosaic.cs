@@ -67,11 +67,11 @@ namespace Blending
         /// <summary>
         /// Rebuilds sourcePath from the tiles of userSetPath and saves it to dstPath. asp true is
         /// 縦長: 3600 × 4800, bun × bun cells; false is 横長: 4800 × 3600, bun * 4 / 3 × bun cells;
-        /// both sides times dstSize / 100. A tile is used at most x times, and a cell that finds none
-        /// left stays blank. progress counts the cells done.
+        /// both sides times dstSize / 100. A tile is used at most repeatCount times, and a cell that
+        /// finds none left stays blank. progress counts the cells done.
         /// </summary>
-        public void Convert(string sourcePath, string userSetPath, string dstPath, int bun, int x,
-            int dstSize, bool asp, bool touka, bool shape)
+        public void Convert(string sourcePath, string userSetPath, string dstPath, int bun,
+            int repeatCount, int dstSize, bool asp, bool touka, bool shape)
         {
             progress = 0;
             process = true;
@@ -105,7 +105,7 @@ namespace Blending
                         {
                             Rectangle cell = Rectangle.FromLTRB(i * width / columns, j * height / rows,
                                 (i + 1) * width / columns, (j + 1) * height / rows);
-                            int best = Nearest(Colours(source, cell), tileColours, used, x, shape);
+                            int best = Nearest(Colours(source, cell), tileColours, used, repeatCount, shape);
                             if (best < 0)
                             {
                                 blank++;
@@ -177,17 +177,17 @@ namespace Blending
         }
 
         /// <summary>
-        /// The tile used fewer than x times whose colours are nearest the cell's: the averages, or
-        /// with shape the Grid × Grid parts. -1 when every tile is used up.
+        /// The tile used fewer than repeatCount times whose colours are nearest the cell's: the
+        /// averages, or with shape the Grid × Grid parts. -1 when every tile is used up.
         /// </summary>
-        private static int Nearest(Vector3[] cell, Vector3[][] tiles, int[] used, int x, bool shape)
+        private static int Nearest(Vector3[] cell, Vector3[][] tiles, int[] used, int repeatCount, bool shape)
         {
             int first = shape ? 1 : 0, last = shape ? Grid * Grid : 0;
             int best = -1;
             float bestDistance = float.MaxValue;
             for (int t = 0; t < tiles.Length; t++)
             {
-                if (used[t] >= x)
+                if (used[t] >= repeatCount)
                 {
                     continue;
                 }

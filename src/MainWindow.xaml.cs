@@ -18,10 +18,10 @@ namespace MosaicPhotoGraph
 	{
         public Blending.PhotoMosaic mosaic;
 		/// <summary>
-		/// x goes to Convert as the repeat count. It is bun * bun when repeats are allowed, or else
-		/// the number typed in Chouhuku.
+		/// repeatCount goes to Convert. It is bun * bun when repeats are allowed, or else the number
+		/// typed in Chouhuku.
 		/// </summary>
-		private int x, bun, blockCount, height, width;
+		private int repeatCount, bun, blockCount, height, width;
         private bool asp;
         private string app;
 
@@ -209,7 +209,7 @@ namespace MosaicPhotoGraph
                 // a bun * bun grid, for example 2500 at 50.
                 if(radioButton_Copy5.IsChecked == true)
                 {
-                    x = bun * bun;
+                    repeatCount = bun * bun;
                 }
                 
                 if(radioButton.IsChecked == true)
@@ -282,7 +282,7 @@ namespace MosaicPhotoGraph
                 }
                 else
                 {
-                    textBlock.Text += "重複 : " + x + "回まで\n";
+                    textBlock.Text += "重複 : " + repeatCount + "回まで\n";
                 }
                 textBlock.Text += "分割数 : " + bun + "\n";
                 if(touka)
@@ -305,7 +305,7 @@ namespace MosaicPhotoGraph
 
                 // Convert blocks, so it runs on a pool thread while calcProgress keeps the bar
                 // moving.
-                await Task.Run(() => { mosaic.Convert(sourcePath, userSetPath,dstPath, bun, x,
+                await Task.Run(() => { mosaic.Convert(sourcePath, userSetPath,dstPath, bun, repeatCount,
                     dstSize,asp, touka, shape); });
 
                 textBlock.Text += "\n\n" + mosaic.message;
@@ -392,13 +392,14 @@ namespace MosaicPhotoGraph
                 return;
             }
 
-            // TryParse writes x even when it fails. Non-numbers, values under 1 and over 1000000 empty
-            // the box and reset x to 0, and convertPhoto then refuses the empty box.
-            if (!int.TryParse(Chouhuku.Text, out x) || x > 1000000 || x < 1)
+            // TryParse writes repeatCount even when it fails. Non-numbers, values under 1 and over
+            // 1000000 empty the box and reset repeatCount to 0, and convertPhoto then refuses the
+            // empty box.
+            if (!int.TryParse(Chouhuku.Text, out repeatCount) || repeatCount > 1000000 || repeatCount < 1)
             {
                 textBlock.Text += "数値が大きすぎるか、数値以外が入力されています。\n";
                 Chouhuku.Text = "";
-                x = 0;
+                repeatCount = 0;
             }
         }
 
@@ -410,8 +411,8 @@ namespace MosaicPhotoGraph
         private void radioButton_Copy5_Checked(object sender, RoutedEventArgs e)
         {
             Chouhuku.IsEnabled = false;
-            // Clearing the box leaves x unchanged, and convertPhoto then overwrites x with bun *
-            // bun.
+            // Clearing the box leaves repeatCount unchanged, and convertPhoto then overwrites it with
+            // bun * bun.
             Chouhuku.Text = "";
         }
 

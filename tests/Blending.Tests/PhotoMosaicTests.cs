@@ -49,11 +49,11 @@ namespace Blending.Tests
             return set;
         }
 
-        private Image<Rgba32> Convert(Func<int, Rgba32> source, string set, int bun, int x,
+        private Image<Rgba32> Convert(Func<int, Rgba32> source, string set, int bun, int repeatCount,
             bool asp = true, bool touka = false, bool shape = false)
         {
             string output = Path.Combine(dir, "out.png");
-            mosaic.Convert(Save("source.png", 40, 40, source), set, output, bun, x, 10, asp, touka, shape);
+            mosaic.Convert(Save("source.png", 40, 40, source), set, output, bun, repeatCount, 10, asp, touka, shape);
             return Image.Load<Rgba32>(output);
         }
 
