@@ -23,7 +23,7 @@ namespace MosaicPhotoGraph
 		/// </summary>
 		private int repeatCount, bun, blockCount, height, width;
         private bool asp;
-        private string app;
+        private string resultPath;
 
         public MainWindow()
         {
@@ -318,9 +318,9 @@ namespace MosaicPhotoGraph
                 GC.Collect();
 
                 image.Source = bmp;
-                // app is set only after a successful run, and canvas_Click does nothing until
+                // resultPath is set only after a successful run, and canvas_Click does nothing until
                 // then.
-                app = dstPath;
+                resultPath = dstPath;
 
                 SystemSounds.Beep.Play();
                 MessageBox.Show(mosaic.message);
@@ -493,10 +493,10 @@ namespace MosaicPhotoGraph
         /// </summary>
         private void canvas_Click(object sender, RoutedEventArgs e)
         {
-            if (app != null)
+            if (resultPath != null)
             {
-                Process.Start("EXPLORER.EXE", Path.GetDirectoryName(app));
-                Process.Start(app);
+                Process.Start("EXPLORER.EXE", Path.GetDirectoryName(resultPath));
+                Process.Start(resultPath);
             }
         }
 
