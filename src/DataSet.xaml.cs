@@ -32,12 +32,12 @@ namespace MosaicPhotoGraph
         /// </summary>
         private void calcProgress(IProgress<int> prog)
         {
-            while (!mosaic.process && !cancel.IsCancellationRequested) System.Threading.Thread.Sleep(500);
+            while (!mosaic.process && !cancel.IsCancellationRequested) Thread.Sleep(500);
 
             while (mosaic.process)
             {
                 prog.Report(mosaic.progress);
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
             }
             prog.Report(fileCount);
         }

@@ -312,7 +312,7 @@ namespace MosaicPhotoGraph
 
                 // The bytes are read up front so the output file is not held open while it is
                 // displayed.
-                MemoryStream ms = new System.IO.MemoryStream(File.ReadAllBytes(dstPath));
+                MemoryStream ms = new MemoryStream(File.ReadAllBytes(dstPath));
                 WriteableBitmap bmp = new WriteableBitmap(BitmapFrame.Create(ms));
                 ms.Close();
                 GC.Collect();
@@ -370,11 +370,11 @@ namespace MosaicPhotoGraph
         /// </summary>
         private void calcProgress(IProgress<int> prog)
 		{
-            System.Threading.Thread.Sleep(800);
+            Thread.Sleep(800);
 			while (mosaic.process)
 			{
 				prog.Report(mosaic.progress);
-				System.Threading.Thread.Sleep(50);
+				Thread.Sleep(50);
 			}
 			prog.Report(blockCount);
 		}
